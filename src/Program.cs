@@ -12,7 +12,7 @@ namespace VelveFen
     static class Program
     {
         static System.Timers.Timer t;
-        public static string Source { get { return Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\RENBEMEX Convert\\"; } }
+        public static string Source { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "RENBEMEX Convert") + Path.DirectorySeparatorChar; } }
 
         /// <summary>
         /// The main entry point for the application.
@@ -40,6 +40,7 @@ namespace VelveFen
                 // now that *(hopefully) we've updated, let's check the login stuff
 
                 frmLogin frmlogin = new frmLogin();
+                frmlogin.ShowDialog();
 
                 VelveFener console = new VelveFener();
                 console.Debug();
@@ -64,7 +65,7 @@ namespace VelveFen
 
             // Fancy example much like the API one but specified by the system.net namespace which tends to have full documenation: https://msdn.microsoft.com/en-us/library/system.net.webclient(v=vs.110).aspx 
             string HtmlResult = "";
-            var uriString = "https://updates.example/version";
+            var uriString = ZenvoRio.Properties.Settings.Default.UpdateUrl + "version";
             System.Collections.Specialized.NameValueCollection pars = new System.Collections.Specialized.NameValueCollection();
             System.Diagnostics.Debug.WriteLine("Posting to " + uriString);
             using (WebClient wb = new WebClient())
@@ -82,7 +83,7 @@ namespace VelveFen
                 string path = System.IO.Path.GetTempPath() + "updater.msi";
                 using (var client = new WebClient())
                 {
-                    client.DownloadFile(new Uri("https://updates.example/RENBEMEX%20Convert%20Installer.msi"), path);
+                    client.DownloadFile(new Uri(ZenvoRio.Properties.Settings.Default.UpdateUrl + "RENBEMEX%20Convert%20Installer.msi"), path);
                 }
                 if (t != null) t.Stop(); // stop the timer to continue with upgrade
                 System.Diagnostics.Process.Start(path);

@@ -568,7 +568,7 @@ namespace VelveFen
                         // The href is resolved against the temp folder and rejected if it resolves
                         // outside it, so a crafted link in the index cannot pull in other files.
                         string append_href = Path.GetFullPath(folder + r.link.TrimStart('.').Replace('/', '\\'));
-                        string folder_root = Path.GetFullPath(folder).TrimEnd('\\') + "\\";
+                        string folder_root = Path.GetFullPath(folder + "\\");
                         if (!append_href.StartsWith(folder_root, StringComparison.OrdinalIgnoreCase))
                             throw new UnauthorizedAccessException("Document link points outside the case folder");
                         PdfReader reader2 = new PdfReader(append_href);

@@ -52,7 +52,7 @@ namespace ZenvoRio
             System.Net.ServicePointManager.Expect100Continue = true;
             System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             string HtmlResult = "";
-            var uriString = "https://service-api.example/velvefen/api.php";
+            var uriString = Properties.Settings.Default.ApiUrl;
             using (WebClient wb = new WebClient())
             {
                 System.Diagnostics.Debug.WriteLine("Posting to " + uriString);

@@ -12,6 +12,7 @@ namespace VelveFen
     static class Program
     {
         static System.Timers.Timer t;
+        static readonly object logLock = new object();
         public static string Source { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "RENBEMEX Convert") + Path.DirectorySeparatorChar; } }
 
         /// <summary>
@@ -95,7 +96,8 @@ namespace VelveFen
         {
             string line = String.Format("{0} | {1} | {2}", DateTime.Now, cat, msg);
 
-            File.AppendAllText(Source + "Log Files\\" + DateTime.Today.ToString("yyyy-MM-dd") + ".txt", line + "\r\n");
+            lock (logLock)
+                File.AppendAllText(Source + "Log Files\\" + DateTime.Today.ToString("yyyy-MM-dd") + ".txt", line + "\r\n");
 
             Console.WriteLine(line);
         }

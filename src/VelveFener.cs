@@ -699,6 +699,7 @@ namespace VelveFen
             // the marker in place.
             File.WriteAllText(complete, "Completed");
             document.Close();
+            fs.Close();
 
             File.Move(temp_pdf_file, pdf_file);
             return pdf_file;

@@ -20,7 +20,6 @@ namespace VelveFen.Tests
         [OneTimeSetUp]
         public void StartConverter()
         {
-            if (converter != null) return;
             converter = new VelveFener();
             converter.Debug();
         }

@@ -29,8 +29,16 @@ namespace VelveFen
                 // first - show the updates form and check for updates. If an update exists, we run it and the app restarts
                 ZenvoRio.frmCheckUpdates frmUpdates = new ZenvoRio.frmCheckUpdates();
                 frmUpdates.Show();
-                // this does the update interval checking
-                T_Elapsed(null, (ElapsedEventArgs)null);
+                // this does the update interval checking; an unreachable update server or a bad
+                // reply is logged, and the program starts without the update
+                try
+                {
+                    T_Elapsed(null, (ElapsedEventArgs)null);
+                }
+                catch (Exception ex)
+                {
+                    Log("Program.T_Elapsed.Exception", ex.Message);
+                }
                 t = new System.Timers.Timer(3600000);
                 t.Elapsed += new System.Timers.ElapsedEventHandler(T_Elapsed);
                 t.Enabled = true;
@@ -97,7 +105,10 @@ namespace VelveFen
             string line = String.Format("{0} | {1} | {2}", DateTime.Now, cat, msg);
 
             lock (logLock)
+            {
+                Directory.CreateDirectory(Source + "Log Files");
                 File.AppendAllText(Source + "Log Files\\" + DateTime.Today.ToString("yyyy-MM-dd") + ".txt", line + "\r\n");
+            }
 
             Console.WriteLine(line);
         }

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using NUnit.Framework;
@@ -67,22 +68,47 @@ namespace VelveFen.Tests
             byte[] installer = { 1, 2, 3, 4, 5 };
             File.WriteAllBytes(Path.Combine(served, "RENBEMEX Convert Installer.msi"), installer);
 
-            string dir = TestContext.CurrentContext.TestDirectory;
-            string config = File.ReadAllText(Path.Combine(dir, "VelveFen.exe.config"))
-                .Replace("https://updates.example/", Environment.GetEnvironmentVariable("UPDATE_URL"))
-                .Replace("https://service-api.example/velvefen/api.php", Environment.GetEnvironmentVariable("API_URL"));
-            File.WriteAllText(Path.Combine(dir, "VelveFen.exe.config"), config);
-
-            string temp = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "update-check")).FullName;
-            var start = new ProcessStartInfo("mono", "VelveFen.exe") { WorkingDirectory = dir, UseShellExecute = false };
-            start.EnvironmentVariables["TMPDIR"] = temp;
-            using (var program = System.Diagnostics.Process.Start(start))
+            string temp = NewFolder();
+            string downloaded = Path.Combine(temp, "updater.msi");
+            using (var program = StartProgram(Environment.GetEnvironmentVariable("UPDATE_URL"), Environment.GetEnvironmentVariable("HOME"), temp))
             {
-                bool exited = program.WaitForExit(60000);
-                if (!exited) program.Kill();
-                Assert.IsTrue(exited);
+                for (int i = 0; i < 120 && !(File.Exists(downloaded) && File.ReadAllBytes(downloaded).Length == installer.Length); i++)
+                    Thread.Sleep(500);
+                if (!program.HasExited) program.Kill();
             }
-            CollectionAssert.AreEqual(installer, File.ReadAllBytes(Path.Combine(temp, "updater.msi")));
+            CollectionAssert.AreEqual(installer, File.ReadAllBytes(downloaded));
+        }
+
+        [Test]
+        public void StartGoesOnWithoutUpdateServerOrLogFolder()
+        {
+            string home = NewFolder();
+            using (var program = StartProgram("http://127.0.0.1:1/", home, NewFolder()))
+            {
+                bool exited = program.WaitForExit(15000);
+                if (!exited) program.Kill();
+                Assert.IsFalse(exited, "the program ended instead of going on to sign in");
+            }
+            string log = Path.Combine(home, "RENBEMEX Convert", "Log Files", DateTime.Today.ToString("yyyy-MM-dd") + ".txt");
+            StringAssert.Contains("Program.T_Elapsed.Exception", File.ReadAllText(log));
+        }
+
+        /// <summary>Starts VelveFen.exe as a user does, with this update address, home and temp folder.</summary>
+        private static System.Diagnostics.Process StartProgram(string updateUrl, string home, string temp)
+        {
+            string dir = TestContext.CurrentContext.TestDirectory;
+            string config = Path.Combine(dir, "VelveFen.exe.config");
+            File.WriteAllText(config, Regex.Replace(File.ReadAllText(config), "(\"UpdateUrl\" serializeAs=\"String\">\\s*<value>)[^<]*", "${1}" + updateUrl));
+
+            var start = new ProcessStartInfo("mono", "VelveFen.exe") { WorkingDirectory = dir, UseShellExecute = false };
+            start.EnvironmentVariables["HOME"] = home;
+            start.EnvironmentVariables["TMPDIR"] = temp;
+            return System.Diagnostics.Process.Start(start);
+        }
+
+        private static string NewFolder()
+        {
+            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
         }
     }
 }

@@ -78,11 +78,13 @@ namespace VelveFen
 
 
             // Zips already present at start raise no watcher event, so they are queued here once,
-            // skipping any path already queued.
+            // skipping any path already queued, and marked as processed like a watched zip.
             string[] previous_zips = Directory.GetFiles(source, "*.zip");
 
+            lock (queue)
             foreach (string z in previous_zips)
             {
+                processed.Add(z);
                 if (!queue.Contains(z))
                 {
                     queue.Enqueue(z);
@@ -100,46 +102,47 @@ namespace VelveFen
 
         /// <summary>
         /// Timer callback. If processing throws, the zip goes back on the queue and is retried on a
-        /// later tick.
+        /// later tick. Ticks overlap, so the queue is only touched under its lock.
         /// </summary>
         private void RunExisting(object sender, object args)
         {
             string zip = "";
             try
             {
-                if (queue.Count > 0)
+                lock (queue)
+                    if (queue.Count > 0)
+                        zip = queue.Dequeue();
+                if (zip != "")
                 {
-                    zip = queue.Dequeue();
                     Process(zip);
                 }
 
             }
             catch (Exception ex)
             {
-                queue.Enqueue(zip);
+                lock (queue)
+                    queue.Enqueue(zip);
             }
         }
 
         /// <summary>
         /// Handles created, changed and renamed events. A path is queued only the first time it is
-        /// seen, because the processed list is never cleared; a later event for the same path is
-        /// ignored.
+        /// seen; a later event for the same path is ignored until Process has moved that zip away,
+        /// so a new download with the same name is queued again.
         /// </summary>
         private void FswDownloadedZips_Created(object sender, System.IO.FileSystemEventArgs e)
         {
             Program.Log("Event: " + e.ChangeType.ToString(), e.Name);
-            if (!processed.Contains(e.FullPath))
+            // The file may already have been moved to Completed ZIPs or deleted, so only
+            // existing files are marked and queued.
+            lock (queue)
+            if (!processed.Contains(e.FullPath) && File.Exists(e.FullPath))
             {
                 processed.Add(e.FullPath);
-
-
-                // The file may already have been moved to Completed ZIPs or deleted, so only
-                // existing files are queued.
-                if (File.Exists(e.FullPath))
-                    if (!queue.Contains(e.FullPath))
-                    {
-                        queue.Enqueue(e.FullPath);
-                    }
+                if (!queue.Contains(e.FullPath))
+                {
+                    queue.Enqueue(e.FullPath);
+                }
             }
         }
 
@@ -169,6 +172,8 @@ namespace VelveFen
                 // archived.
                 string completed_zip = NewFilename(zip.Replace(Path.GetDirectoryName(zip), Path.GetDirectoryName(zip) + "\\Completed ZIPs"));
                 File.Move(zip, completed_zip);
+                lock (queue)
+                    processed.Remove(zip);
 
                 string destination = zip.Replace(".zip", ".pdf");
                 string output = "";
@@ -262,6 +267,10 @@ namespace VelveFen
             {
                 Program.Log(ex.Message, zip);
                 Program.Log(ex.StackTrace, zip);
+                // A zip that could not be unpacked or moved (still locked or incomplete) and is
+                // still in the watched folder goes back on the queue through RunExisting.
+                if (File.Exists(zip))
+                    throw;
             }
         }
 

@@ -42,10 +42,25 @@ namespace VelveFen.Tests
         public void SameCaseAgainIsAReDownload()
         {
             StandIns.SetBalance(0);
-            Drop("same case.zip", "Exhibit File", "Jane Doe", "123-45-6789");
+            // Downloaded again, it comes under the same file name, the first zip having moved away.
+            Drop("new case.zip", "Exhibit File", "Jane Doe", "123-45-6789");
 
             Assert.AreEqual(4, new PdfReader(WaitFor(Dated("Exhibits Jane Doe (1).pdf"))).NumberOfPages);
+            Assert.IsTrue(File.Exists(Program.Source + "Completed ZIPs/new case (1).zip"));
             Assert.AreEqual("0", API.GetCouponCount());
+        }
+
+        [Test]
+        public void IncompleteDownloadIsConvertedOnceComplete()
+        {
+            StandIns.SetBalance(1);
+            byte[] zip = File.ReadAllBytes(Build("incomplete.zip", "Exhibit File", "Richard Roe", "111-22-3333"));
+            File.WriteAllBytes(Program.Source + "incomplete.zip", zip.Take(zip.Length / 2).ToArray());
+            // The first try unpacks after ten seconds and fails; the zip is complete before the next.
+            Thread.Sleep(14000);
+            File.WriteAllBytes(Program.Source + "incomplete.zip", zip);
+
+            Assert.AreEqual(4, new PdfReader(WaitFor(Dated("Exhibits Richard Roe.pdf"))).NumberOfPages);
         }
 
         [TestCase("Exhibit File", 0, "no coupon.zip", "Exhibits John Roe.pdf", "No Coupon ZIPs", "Unable to convert due to no coupon available")]
@@ -75,11 +90,16 @@ namespace VelveFen.Tests
             return path;
         }
 
+        private static void Drop(string name, string title, string claimant, string ssn)
+        {
+            File.Move(Build(name, title, claimant, ssn), Program.Source + name);
+        }
+
         /// <summary>
         /// Writes a case zip like the claims service's: a summary sheet, a title and an exhibit
         /// table whose two sections link a one-page and a two-page PDF (the second page turned).
         /// </summary>
-        private static void Drop(string name, string title, string claimant, string ssn)
+        private static string Build(string name, string title, string claimant, string ssn)
         {
             string header = "<tr><th>Exhibit</th><th>Description</th><th>Source</th><th>From</th><th>To</th><th>Received</th><th>Pages</th></tr>";
             string html = "<html><body><span class=\"twoHundredPercent\">" + title + "</span>"
@@ -96,7 +116,7 @@ namespace VelveFen.Tests
                 WritePdf(archive, "Docs/a.pdf", 1);
                 WritePdf(archive, "Docs/b.pdf", 2);
             }
-            File.Move(zip, Program.Source + name);
+            return zip;
         }
 
         private static string Row(string id, string description, string file, int pages)

@@ -66,7 +66,7 @@ namespace ZenvoRio
                     pars.Add(p.Key, p.Value);
                 }
                 var response = wb.UploadValues(uriString, pars);
-                string responseInString = System.Text.Encoding.Default.GetString(response);
+                string responseInString = System.Text.Encoding.UTF8.GetString(response);
                 HtmlResult = responseInString;
             }
 

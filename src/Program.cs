@@ -1,10 +1,8 @@
 using System;
-using System.Collections.Generic;
 using System.Windows.Forms;
 using System.IO;
 using System.Timers;
 using System.Net;
-using System.Diagnostics;
 using System.Drawing;
 
 namespace VelveFen
@@ -21,9 +19,6 @@ namespace VelveFen
         [STAThread]
         static void Main(string[] args)
         {
-            List<string> Params = new List<string>();
-            Params.AddRange(args);
-
             try
             {
                 // first - show the updates form and check for updates. If an update exists, we run it and the app restarts
@@ -33,7 +28,7 @@ namespace VelveFen
                 // reply is logged, and the program starts without the update
                 try
                 {
-                    T_Elapsed(null, (ElapsedEventArgs)null);
+                    T_Elapsed(null, null);
                 }
                 catch (Exception ex)
                 {
@@ -80,8 +75,7 @@ namespace VelveFen
             using (WebClient wb = new WebClient())
             {
                 var response = wb.UploadValues(uriString, pars);
-                string responseInString = System.Text.Encoding.Default.GetString(response);
-                HtmlResult = responseInString;
+                HtmlResult = System.Text.Encoding.Default.GetString(response);
             }
 
             MyVersion V = Newtonsoft.Json.JsonConvert.DeserializeObject<MyVersion>(HtmlResult);

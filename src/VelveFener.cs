@@ -4,16 +4,10 @@ using iTextSharp.text.pdf;
 using ZenvoRio;
 using System;
 using System.Collections.Generic;
-using System.Dynamic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Threading;
-using static System.Net.Mime.MediaTypeNames;
-using Newtonsoft.Json;
-using Application = System.Windows.Forms.Application;
-using File = System.IO.File;
-using System.ServiceProcess;
 using ZenvoRio.Properties;
 
 namespace VelveFen

@@ -1,10 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Text;
-using VelveFen;
 
 namespace ZenvoRio
 {
@@ -66,8 +62,7 @@ namespace ZenvoRio
                     pars.Add(p.Key, p.Value);
                 }
                 var response = wb.UploadValues(uriString, pars);
-                string responseInString = System.Text.Encoding.UTF8.GetString(response);
-                HtmlResult = responseInString;
+                HtmlResult = System.Text.Encoding.UTF8.GetString(response);
             }
 
             Result R = Newtonsoft.Json.JsonConvert.DeserializeObject<Result>(HtmlResult);

@@ -216,8 +216,7 @@ namespace VelveFen
                     if (coupon == Coupon.New_Download)
                         if (!LogCoupon(pdf_id))
                         {
-                            Settings settings = Settings.Default;
-                            settings.NeedsConsuming = settings.NeedsConsuming + pdf_id + "\r\n";
+                            Settings.Default.NeedsConsuming += pdf_id + "\r\n";
                         }
 
                     Program.Log("Saving PDF", zip);
@@ -335,11 +334,11 @@ namespace VelveFen
             FileType ft = FileType.Unset;
             // The checks run in this order, so a later match wins; a title that contains both
             // "Case Documents" and "Exhibit" becomes Exhibits.
-            if (doc.DocumentNode.SelectNodes("//span[@class=\"twoHundredPercent\"]")[0].InnerText.ToString().Contains("Case Documents"))
+            if (doc.DocumentNode.SelectNodes("//span[@class=\"twoHundredPercent\"]")[0].InnerText.Contains("Case Documents"))
                 ft = FileType.Case_Documents;
-            if (doc.DocumentNode.SelectNodes("//span[@class=\"twoHundredPercent\"]")[0].InnerText.ToString().Contains("Exhibit"))
+            if (doc.DocumentNode.SelectNodes("//span[@class=\"twoHundredPercent\"]")[0].InnerText.Contains("Exhibit"))
                 ft = FileType.Exhibits;
-            if (doc.DocumentNode.SelectNodes("//span[@class=\"twoHundredPercent\"]")[0].InnerText.ToString().Contains("Multimedia Files"))
+            if (doc.DocumentNode.SelectNodes("//span[@class=\"twoHundredPercent\"]")[0].InnerText.Contains("Multimedia Files"))
                 ft = FileType.Multimedia;
 
             if (ft == FileType.Unset)
@@ -358,8 +357,7 @@ namespace VelveFen
             API.Result result = API.CALL("coupon.identify", new KeyValuePair<string, string>[] { new KeyValuePair<string, string>("key", pdf_id) });
             if (result.code != 1)
                 throw new IndexOutOfRangeException();
-            Coupon coupon = (Coupon)int.Parse(result.result);
-            return coupon;
+            return (Coupon)int.Parse(result.result);
         }
 
 
@@ -396,11 +394,11 @@ namespace VelveFen
 
 
             FileType ft = FileType.Unset;
-            if (doc.DocumentNode.SelectNodes("//span[@class=\"twoHundredPercent\"]")[0].InnerText.ToString().Contains("Case Documents"))
+            if (doc.DocumentNode.SelectNodes("//span[@class=\"twoHundredPercent\"]")[0].InnerText.Contains("Case Documents"))
                 ft = FileType.Case_Documents;
-            if (doc.DocumentNode.SelectNodes("//span[@class=\"twoHundredPercent\"]")[0].InnerText.ToString().Contains("Exhibit"))
+            if (doc.DocumentNode.SelectNodes("//span[@class=\"twoHundredPercent\"]")[0].InnerText.Contains("Exhibit"))
                 ft = FileType.Exhibits;
-            if (doc.DocumentNode.SelectNodes("//span[@class=\"twoHundredPercent\"]")[0].InnerText.ToString().Contains("Multimedia Files"))
+            if (doc.DocumentNode.SelectNodes("//span[@class=\"twoHundredPercent\"]")[0].InnerText.Contains("Multimedia Files"))
                 ft = FileType.Multimedia;
 
             if (ft == FileType.Unset)
@@ -432,19 +430,9 @@ namespace VelveFen
 
             foreach (HtmlNode tr in row)
             {
-                ExhibitRow item;
-                try
-                {
-                    item = new ExhibitRow(tr, ref replacements);
+                ExhibitRow item = new ExhibitRow(tr, ref replacements);
 
-                }
-                catch (Exception)
-                {
-                    throw;
-                }
-
-
-            if (item.ID == "Header" && sorted_rows[sorted_rows.Keys.ToArray()[tt]].Count > 0)
+                if (item.ID == "Header" && sorted_rows[sorted_rows.Keys.ToArray()[tt]].Count > 0)
                     tt++;
 
                 sorted_rows[sorted_rows.Keys.ToArray()[tt]].Add(item);
@@ -461,8 +449,6 @@ namespace VelveFen
             document.Open();
 
 
-            Chapter toc_chapter = new Chapter(1);
-            toc_chapter.BookmarkTitle = "Table of Contents";
             Anchor toc = new Anchor("\n");
             toc.Name = "toc";
             document.Add(toc);
@@ -556,15 +542,14 @@ namespace VelveFen
 
                 foreach (ExhibitRow r in sorted_rows[header])
                 {
-                    Paragraph p = new Paragraph();
-                            Chunk c1 = FormatChunk(r.ID + " Page ", BaseColor.RED, 10);
-                            Chunk c3 = FormatChunk(" of " + r.cells[r.cells.Count - 1], BaseColor.RED, 10);
-                            string content = "";
-                            // Joins the middle cells, skipping the ID and the final cell, which
-                            // holds the page count.
-                            for (int cell = 1; cell < r.cells.Count - 1; cell++)
-                                content += " " + r.cells[cell];
-                            Chunk c2 = FormatChunk(content, BaseColor.BLUE, 10);
+                    Chunk c1 = FormatChunk(r.ID + " Page ", BaseColor.RED, 10);
+                    Chunk c3 = FormatChunk(" of " + r.cells[r.cells.Count - 1], BaseColor.RED, 10);
+                    string content = "";
+                    // Joins the middle cells, skipping the ID and the final cell, which
+                    // holds the page count.
+                    for (int cell = 1; cell < r.cells.Count - 1; cell++)
+                        content += " " + r.cells[cell];
+                    Chunk c2 = FormatChunk(content, BaseColor.BLUE, 10);
 
                     try
                     {
@@ -577,7 +562,6 @@ namespace VelveFen
                         PdfReader reader2 = new PdfReader(append_href);
 
                         PdfContentByte cb = writer.DirectContent;
-                        int n = document.PageNumber;
                         PdfOutline index_link = null;
                         int iter;
                         for (iter = 1; iter < reader2.NumberOfPages + 1; iter++)
@@ -655,7 +639,7 @@ namespace VelveFen
                             Chunk c1a = FormatChunk("back to table of contents", BaseColor.BLUE, 10);
                             Chunk c1b = FormatChunk("     ", BaseColor.BLUE, 10);
                             Chunk c3a = FormatChunk("back to top of exhibit/document", BaseColor.BLUE, 10);
-                            Chunk c2a = FormatChunk("     Doc/Exhibit: " + r.ID.ToString() + " (Page " + iter.ToString() + " of " + r.cells[r.cells.Count - 1] + ")", BaseColor.RED, 10);
+                            Chunk c2a = FormatChunk("     Doc/Exhibit: " + r.ID + " (Page " + iter.ToString() + " of " + r.cells[r.cells.Count - 1] + ")", BaseColor.RED, 10);
                             // Records the label for this output page, for example "3 of 12". Page
                             // numbers are unique, so Add does not fail.
                             page_numbers.Add(writer.CurrentPageNumber, iter.ToString() + " of " + r.cells[r.cells.Count - 1]);
@@ -677,8 +661,8 @@ namespace VelveFen
                             // Only the first page creates the document's bookmark; every page then
                             // adds a child bookmark under it.
                             if (index_link == null)
-                                index_link = new PdfOutline(outline, PdfAction.GotoLocalPage(r.ID.ToString() + iter.ToString(), false), r.ID + " " + r.cells[1] + " (" + r.cells[r.cells.Count - 1] + " page" + (r.cells[r.cells.Count - 1] == "1" ? "" : "s") + ")", false);
-                                PdfOutline index_link2 = new PdfOutline(index_link, PdfAction.GotoLocalPage(r.ID.ToString() + iter.ToString(), false), r.ID + " " + r.cells[1] + " (Page " + iter + " of " + r.cells[r.cells.Count - 1] + ")", false);
+                                index_link = new PdfOutline(outline, PdfAction.GotoLocalPage(r.ID + iter.ToString(), false), r.ID + " " + r.cells[1] + " (" + r.cells[r.cells.Count - 1] + " page" + (r.cells[r.cells.Count - 1] == "1" ? "" : "s") + ")", false);
+                            PdfOutline index_link2 = new PdfOutline(index_link, PdfAction.GotoLocalPage(r.ID + iter.ToString(), false), r.ID + " " + r.cells[1] + " (Page " + iter + " of " + r.cells[r.cells.Count - 1] + ")", false);
                         }
 
 

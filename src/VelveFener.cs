@@ -453,7 +453,7 @@ namespace VelveFen
             toc.Name = "toc";
             document.Add(toc);
             PdfPTable toc_table = new PdfPTable(new[] { .5F, .5F });
-            toc_table.DefaultCell.Border = 0;
+            toc_table.DefaultCell.Border = Rectangle.NO_BORDER;
 
             // we add some cells
             foreach (var kvp in table_items)
@@ -490,12 +490,12 @@ namespace VelveFen
 
                 if (table.NumberOfColumns == 8 && ft != FileType.Case_Documents)
                     table.SetWidths(new float[] { 0.05f, 0.45f, 0.3f, 0.17f, 0.12f, 0.15f, 0.1f, 0.05f });
-                table.DefaultCell.Border = 0;
+                table.DefaultCell.Border = Rectangle.NO_BORDER;
                 table.WidthPercentage = 99;
                 PdfPCell heading_title = new PdfPCell();
                 heading_title.Colspan = table.NumberOfColumns;
-                heading_title.HorizontalAlignment = 0;
-                heading_title.Border = 0;
+                heading_title.HorizontalAlignment = Element.ALIGN_LEFT;
+                heading_title.Border = Rectangle.NO_BORDER;
                 Anchor doc_heading_link = new Anchor(0, "\n");
                 // The anchor name is the section's first letter, for example "groupA", which the
                 // bookmark for that section jumps to.
@@ -509,7 +509,7 @@ namespace VelveFen
                 sorted_rows[grouping].Remove(header);
 
                 foreach (string cell in header.cells)
-                    table.AddCell(Format(cell.Replace("EF ", "").Replace("Exhibit", "Ex").Replace("Decision/Disposition Date", "Document Date"), BaseColor.BLACK, 10, 1));
+                    table.AddCell(Format(cell.Replace("EF ", "").Replace("Exhibit", "Ex").Replace("Decision/Disposition Date", "Document Date"), BaseColor.BLACK, 10, Font.BOLD));
 
 
                 foreach (ExhibitRow row2 in sorted_rows[grouping])
@@ -522,7 +522,7 @@ namespace VelveFen
                         link.Reference = "#" + row2.ID + "1";
                         PdfPCell contents = new PdfPCell(link);
                         contents.Colspan = 1;
-                        contents.Border = 0;
+                        contents.Border = Rectangle.NO_BORDER;
                         table.AddCell(contents);
                     }
                 }
@@ -710,20 +710,20 @@ namespace VelveFen
         {
             PdfPTable table = new PdfPTable(1);
             PdfPCell block = new PdfPCell(p);
-            block.Border = 0;
-            table.TotalWidth = 612;
+            block.Border = Rectangle.NO_BORDER;
+            table.TotalWidth = PageSize.LETTER.Width;
             table.AddCell(block);
             table.WriteSelectedRows(0, -1, x, y, writer.DirectContent);
         }
 
-        private Paragraph Format(string text, BaseColor color, int size = 12, int style = 0, string font = "Arial")
+        private Paragraph Format(string text, BaseColor color, int size = 12, int style = Font.NORMAL, string font = "Arial")
         {
             Paragraph p = new Paragraph();
             p.Add(FormatChunk(text, color, size, style, font));
             return p;
         }
 
-        private Chunk FormatChunk(string text, BaseColor color, int size = 12, int style = 0, string font = "Arial")
+        private Chunk FormatChunk(string text, BaseColor color, int size = 12, int style = Font.NORMAL, string font = "Arial")
         {
             return new Chunk(text, FontFactory.GetFont(font, size, style, color));
         }

@@ -323,12 +323,12 @@ namespace VelveFen
 
             HtmlDocument doc = new HtmlDocument();
             doc.Load(index_file);
-            var classes = doc.DocumentNode.SelectNodes("//span[@class=\"app-sum-item-label\"]");
+            var labels = doc.DocumentNode.SelectNodes("//span[@class=\"app-sum-item-label\"]");
             var values = doc.DocumentNode.SelectNodes("//span[@class=\"app-sum-item-value\"]");
-            for (int i = 0; i < classes.Count; i++)
+            for (int i = 0; i < labels.Count; i++)
             {
 
-                table_items.Add(classes[i].InnerText.Replace("&nbsp;", "").Trim().Trim(':'), values[i].InnerText.Replace("&nbsp;", "").Trim().Trim(':'));   
+                table_items.Add(labels[i].InnerText.Replace("&nbsp;", "").Trim().Trim(':'), values[i].InnerText.Replace("&nbsp;", "").Trim().Trim(':'));   
 
             }
             FileType ft = FileType.Unset;
@@ -410,32 +410,32 @@ namespace VelveFen
                 throw new MultimediaException("");
             }
 
-            int tt = 0;
-            HtmlNodeCollection rows = doc.DocumentNode.SelectNodes(".//div[@id=\"exhibitA\"]");
-            if (rows == null)
+            int section = 0;
+            HtmlNodeCollection table_divs = doc.DocumentNode.SelectNodes(".//div[@id=\"exhibitA\"]");
+            if (table_divs == null)
             {
-                rows = doc.DocumentNode.SelectNodes(".//div[@id=\"caseA\"]"); 
+                table_divs = doc.DocumentNode.SelectNodes(".//div[@id=\"caseA\"]"); 
             }
-            if (rows == null)
+            if (table_divs == null)
             {
-                rows = doc.DocumentNode.SelectNodes(".//div[@id=\"caseE\"]");
+                table_divs = doc.DocumentNode.SelectNodes(".//div[@id=\"caseE\"]");
             }
 
-            if (rows == null)
+            if (table_divs == null)
                 throw new ApplicationException("exhibitA or caseA or caseE not found");
 
             // "//tr" starts from the document root, so it selects every table row in the file, not
             // only rows inside the div that was found.
-            HtmlNodeCollection row = rows[0].SelectNodes("//tr");
+            HtmlNodeCollection table_rows = table_divs[0].SelectNodes("//tr");
 
-            foreach (HtmlNode tr in row)
+            foreach (HtmlNode tr in table_rows)
             {
                 ExhibitRow item = new ExhibitRow(tr, ref replacements);
 
-                if (item.ID == "Header" && sorted_rows[sorted_rows.Keys.ToArray()[tt]].Count > 0)
-                    tt++;
+                if (item.ID == "Header" && sorted_rows[sorted_rows.Keys.ToArray()[section]].Count > 0)
+                    section++;
 
-                sorted_rows[sorted_rows.Keys.ToArray()[tt]].Add(item);
+                sorted_rows[sorted_rows.Keys.ToArray()[section]].Add(item);
 
             }
 
@@ -512,14 +512,14 @@ namespace VelveFen
                     table.AddCell(Format(cell.Replace("EF ", "").Replace("Exhibit", "Ex").Replace("Decision/Disposition Date", "Document Date"), BaseColor.BLACK, 10, Font.BOLD));
 
 
-                foreach (ExhibitRow row2 in sorted_rows[grouping])
+                foreach (ExhibitRow row in sorted_rows[grouping])
                 {
-                    foreach (string cell in row2.cells)
+                    foreach (string cell in row.cells)
                     {
                         Anchor link = new Anchor(Format(cell, BaseColor.BLACK, 8));
                         // Each contents cell links to the first page of its document; that anchor
                         // is named by row ID plus "1".
-                        link.Reference = "#" + row2.ID + "1";
+                        link.Reference = "#" + row.ID + "1";
                         PdfPCell contents = new PdfPCell(link);
                         contents.Colspan = 1;
                         contents.Border = Rectangle.NO_BORDER;
@@ -559,16 +559,16 @@ namespace VelveFen
                         string folder_root = Path.GetFullPath(folder + "\\");
                         if (!append_href.StartsWith(folder_root, StringComparison.OrdinalIgnoreCase))
                             throw new UnauthorizedAccessException("Document link points outside the case folder");
-                        PdfReader reader2 = new PdfReader(append_href);
+                        PdfReader reader = new PdfReader(append_href);
 
                         PdfContentByte cb = writer.DirectContent;
                         PdfOutline index_link = null;
                         int iter;
-                        for (iter = 1; iter < reader2.NumberOfPages + 1; iter++)
+                        for (iter = 1; iter < reader.NumberOfPages + 1; iter++)
                         {
 
-                            float docwidth = reader2.GetPageSizeWithRotation(iter).Width;
-                            float docheight = reader2.GetPageSizeWithRotation(iter).Height;
+                            float docwidth = reader.GetPageSizeWithRotation(iter).Width;
+                            float docheight = reader.GetPageSizeWithRotation(iter).Height;
 
                             // Each page gets its own page size with a 10-point margin on every
                             // side, so mixed page sizes keep their shape.
@@ -576,8 +576,8 @@ namespace VelveFen
                             document.SetMargins(10, 10, 10, 10);
                             document.NewPage();
 
-                            PdfImportedPage page = writer.GetImportedPage(reader2, iter);
-                            Rectangle rect = reader2.GetPageSizeWithRotation(iter);
+                            PdfImportedPage page = writer.GetImportedPage(reader, iter);
+                            Rectangle rect = reader.GetPageSizeWithRotation(iter);
                             float width = rect.Width;
                             float height = rect.Height;
                             // Scales to fit the new page; because of the added margin the factor

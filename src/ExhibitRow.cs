@@ -17,7 +17,7 @@ namespace VelveFen
         public string link;
 
 
-        public ExhibitRow(HtmlNode pTR, ref System.Collections.Generic.Dictionary<string, string> replacements)
+        public ExhibitRow(HtmlNode pTR, ref Dictionary<string, string> replacements)
         {
             tr = pTR;
             if (tr.FirstChild.Name == "th")
@@ -32,11 +32,11 @@ namespace VelveFen
                         // the first anchor anywhere in the document is used.
                         link = tr.ChildNodes[1].ChildNodes[0].Attributes["href"].Value;
                     }
-                    catch (Exception s)
+                    catch (Exception)
                     {
                         link = tr.ChildNodes[0].ChildNodes[0].Attributes["href"].Value;
                     }
-                } catch (Exception r)
+                } catch (Exception)
                 {
                     link = tr.SelectNodes("//a")[0].Attributes["href"].Value;
                 }

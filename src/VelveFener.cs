@@ -112,7 +112,7 @@ namespace VelveFen
                 }
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 lock (queue)
                     queue.Enqueue(zip);

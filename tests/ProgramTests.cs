@@ -11,7 +11,7 @@ using ZenvoRio;
 namespace VelveFen.Tests
 {
     [Apartment(ApartmentState.STA)]
-    public class JobTests
+    public class ProgramTests
     {
         [Test]
         public void SignInKeepsThePasswordForLaterCalls()

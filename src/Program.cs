@@ -68,17 +68,17 @@ namespace VelveFen
             System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
             // Fancy example much like the API one but specified by the system.net namespace which tends to have full documenation: https://msdn.microsoft.com/en-us/library/system.net.webclient(v=vs.110).aspx 
-            string HtmlResult = "";
+            string JsonResult = "";
             var uriString = ZenvoRio.Properties.Settings.Default.UpdateUrl + "version";
             System.Collections.Specialized.NameValueCollection pars = new System.Collections.Specialized.NameValueCollection();
             System.Diagnostics.Debug.WriteLine("Posting to " + uriString);
             using (WebClient wb = new WebClient())
             {
                 var response = wb.UploadValues(uriString, pars);
-                HtmlResult = System.Text.Encoding.Default.GetString(response);
+                JsonResult = System.Text.Encoding.Default.GetString(response);
             }
 
-            MyVersion V = Newtonsoft.Json.JsonConvert.DeserializeObject<MyVersion>(HtmlResult);
+            MyVersion V = Newtonsoft.Json.JsonConvert.DeserializeObject<MyVersion>(JsonResult);
 
             if (ZenvoRio.Properties.Settings.Default.Version < V.version)
             {

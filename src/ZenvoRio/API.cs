@@ -47,7 +47,7 @@ namespace ZenvoRio
             // Fancy example much like the API one but specified by the system.net namespace which tends to have full documenation: https://msdn.microsoft.com/en-us/library/system.net.webclient(v=vs.110).aspx 
             System.Net.ServicePointManager.Expect100Continue = true;
             System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-            string HtmlResult = "";
+            string JsonResult = "";
             var uriString = Properties.Settings.Default.ApiUrl;
             using (WebClient wb = new WebClient())
             {
@@ -62,10 +62,10 @@ namespace ZenvoRio
                     pars.Add(p.Key, p.Value);
                 }
                 var response = wb.UploadValues(uriString, pars);
-                HtmlResult = System.Text.Encoding.UTF8.GetString(response);
+                JsonResult = System.Text.Encoding.UTF8.GetString(response);
             }
 
-            Result R = Newtonsoft.Json.JsonConvert.DeserializeObject<Result>(HtmlResult);
+            Result R = Newtonsoft.Json.JsonConvert.DeserializeObject<Result>(JsonResult);
             return R;
         }
 

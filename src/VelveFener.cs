@@ -563,8 +563,7 @@ namespace VelveFen
 
                         PdfContentByte cb = writer.DirectContent;
                         PdfOutline index_link = null;
-                        int iter;
-                        for (iter = 1; iter < reader.NumberOfPages + 1; iter++)
+                        for (int iter = 1; iter < reader.NumberOfPages + 1; iter++)
                         {
 
                             float docwidth = reader.GetPageSizeWithRotation(iter).Width;

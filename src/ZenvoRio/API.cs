@@ -65,8 +65,7 @@ namespace ZenvoRio
                 JsonResult = System.Text.Encoding.UTF8.GetString(response);
             }
 
-            Result R = Newtonsoft.Json.JsonConvert.DeserializeObject<Result>(JsonResult);
-            return R;
+            return Newtonsoft.Json.JsonConvert.DeserializeObject<Result>(JsonResult);
         }
 
         public static string GetCouponCount()
